@@ -35,6 +35,7 @@ namespace shortcutinstaller.tests
 
         private void Files(params string[] paths) => Array.ForEach(paths, p => File.WriteAllText(At(p), ""));
 
+        // HKLM\<key> in Mono's store, its ProgRoot pointing at this test's pcdlauncher.exe.
         private void Registry(string key, params (string Name, string Value)[] values)
         {
             var dir = Directory.CreateDirectory(Path.Combine(root, "registry/LocalMachine", key.ToLowerInvariant().Replace('\\', '/')));
