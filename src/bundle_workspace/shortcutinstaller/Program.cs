@@ -210,13 +210,15 @@ namespace shortcutinstaller
                     return -1;
                 }
 
-                newProcess.WaitForExit();
+                newProcess.BeginErrorReadLine();
 
                 while (!newProcess.StandardOutput.EndOfStream)
                 {
                     string line = newProcess.StandardOutput.ReadLine();
                     Console.WriteLine(line);
                 }
+
+                newProcess.WaitForExit();
 
                 return newProcess.ExitCode;
             }
